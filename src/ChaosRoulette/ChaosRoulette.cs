@@ -13,6 +13,9 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(ChaosRoulette.ChaosRouletteMod), ChaosRoulette.ChaosRouletteMod.ModName, ChaosRoulette.ChaosRouletteMod.ModVersion, "GarraDor")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace ChaosRoulette
 {
     public class ChaosRouletteGamemode : Gamemode
@@ -910,6 +913,44 @@ namespace ChaosRoulette
             {
                 RigManager rig = BoneLib.Player.RigManager;
                 return health != null && rig != null && rig.health == health;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The same for damage that lands on another player's rig: while the one
+    /// shot perk is active, any attack on a player other than the local one
+    /// becomes lethal.
+    /// </summary>
+    [HarmonyPatch(typeof(PlayerDamageReceiver), nameof(PlayerDamageReceiver.ReceiveAttack))]
+    internal static class OneShotPlayerDamagePatch
+    {
+        [HarmonyPrefix]
+        private static void Prefix(PlayerDamageReceiver __instance, Attack attack)
+        {
+            try
+            {
+                if (!PerkRuntime.OneShot || __instance == null || attack == null) return;
+
+                if (IsLocalPlayerReceiver(__instance)) return;
+
+                attack.damage = 100000f;
+            }
+            catch
+            {
+            }
+        }
+
+        private static bool IsLocalPlayerReceiver(PlayerDamageReceiver receiver)
+        {
+            try
+            {
+                RigManager rig = BoneLib.Player.RigManager;
+                return rig != null && receiver.health == rig.health;
             }
             catch
             {
