@@ -81,7 +81,7 @@ namespace ChaosRoulette.Tests
 
         protected static void AssertNear(Vector3 expected, Vector3 actual)
         {
-            Assert.True(Vector3.Distance(expected, actual) < 0.01f, "expected " + expected + ", got " + actual);
+            Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected + ", got " + actual);
         }
     }
 }

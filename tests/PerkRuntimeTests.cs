@@ -31,7 +31,7 @@ namespace ChaosRoulette.Tests
         [Fact]
         public void Movement_RunsWhereTheHeadFaces_AtThePerksSpeed()
         {
-            Rig.physicsRig.m_head.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Rig.physicsRig.m_head.rotation = Quaternion.LookRotation(Vector3.right, Vector3.up);
             Rig.controllerRig.primaryAxis = new Vector2(0f, 1f);
 
             Apply(PerkId.SuperSpeed);

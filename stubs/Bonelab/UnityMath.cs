@@ -63,8 +63,6 @@ namespace UnityEngine
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -100,19 +98,6 @@ namespace UnityEngine
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-
-        /// <summary>Unity's order: z, then x, then y, in degrees.</summary>
-        public static Quaternion Euler(float x, float y, float z)
-        {
-            return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        }
-
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            float half = degrees * Mathf.Deg2Rad * 0.5f;
-            Vector3 n = axis.normalized * (float)Math.Sin(half);
-            return new Quaternion(n.x, n.y, n.z, (float)Math.Cos(half));
-        }
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -180,7 +165,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI / 180f;
 
         public static float Abs(float value) => Math.Abs(value);
         public static int Max(int a, int b) => Math.Max(a, b);

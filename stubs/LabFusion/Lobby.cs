@@ -169,13 +169,9 @@ namespace LabFusion.UI.Popups
         public NotificationText(string text, Color color, bool richText)
         {
             Text = text;
-            Color = color;
-            RichText = richText;
         }
 
         public string Text { get; }
-        public Color Color { get; }
-        public bool RichText { get; }
     }
 
     public class Notification
