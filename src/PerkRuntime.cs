@@ -311,7 +311,8 @@ namespace ChaosRoulette
                 catch (Exception e) { ModHelpers.Warning("blind failed: " + e.Message); }
             }
 
-            // tint the current avatar's renderers while the perk is on
+            // tint the current avatar's renderers while the perk is on,
+            // and put the original materials back once it is off
             if (Invisible)
             {
                 try
@@ -320,6 +321,10 @@ namespace ChaosRoulette
                     ModHelpers.Log("invisibility applied to " + tinted + " renderers");
                 }
                 catch (Exception e) { ModHelpers.Warning("invisibility failed: " + e.Message); }
+            }
+            else
+            {
+                RestoreMaterials();
             }
 
             // start the round at full health.

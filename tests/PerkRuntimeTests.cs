@@ -161,7 +161,7 @@ namespace ChaosRoulette.Tests
         }
 
         [Fact]
-        public void NearlyInvisible_TintsTheRigsOwnMaterial_AndResetRestoresTheShared()
+        public void NearlyInvisible_TintsTheRigsOwnMaterial_AndANewListOrResetRestoresTheShared()
         {
             Renderer avatar = Rig.GetComponentsInChildren<Renderer>(true).Single();
             Material skin = avatar.sharedMaterial;
@@ -173,6 +173,10 @@ namespace ChaosRoulette.Tests
             Assert.Equal(3000, avatar.sharedMaterial.renderQueue);
             Assert.Equal(1f, skin.GetColor("_Color").a);
 
+            Apply(PerkId.SuperSpeed);
+            Assert.Same(skin, avatar.sharedMaterial);
+
+            Apply(PerkId.NearlyInvisible);
             PerkRuntime.Reset();
             Assert.Same(skin, avatar.sharedMaterial);
         }
