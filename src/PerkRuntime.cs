@@ -109,7 +109,7 @@ namespace ChaosRoulette
             // push the new flags into the engine (height, health, locks...)
             SyncOverrides();
 
-            _ragdollTimer = 5f;
+            _ragdollTimer = RagdollEveryFiveInterval;
             _blackoutTimer = 6f;
             ModHelpers.Log(applied.Count == 0 ? "no perks to apply" : "applied: " + string.Join(", ", applied));
         }
