@@ -5,6 +5,7 @@ using Il2CppSLZ.Marrow;
 using LabFusion.Player;
 using LabFusion.Network;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace ChaosRoulette
 {
@@ -427,7 +428,7 @@ namespace ChaosRoulette
 
             // only hop when the ground is actually under us (all layers but
             // Ignore Raycast)
-            if (!Physics.Raycast(body.position, Vector3.down, 1.6f, -5, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(body.position, Vector3.down, 1.6f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 _bounceTimer = 0f;
                 return;
@@ -691,11 +692,11 @@ namespace ChaosRoulette
             }
             if (material.HasProperty("_SrcBlend"))
             {
-                material.SetInt("_SrcBlend", 5);
+                material.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
             }
             if (material.HasProperty("_DstBlend"))
             {
-                material.SetInt("_DstBlend", 10);
+                material.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
             }
             if (material.HasProperty("_ZWrite"))
             {
@@ -703,7 +704,7 @@ namespace ChaosRoulette
             }
             material.DisableKeyword("_ALPHATEST_ON");
             material.EnableKeyword("_ALPHABLEND_ON");
-            material.renderQueue = 3000;
+            material.renderQueue = (int)RenderQueue.Transparent;
         }
         catch { }
     }

@@ -844,7 +844,7 @@ namespace ChaosRoulette
 
                     Ray ray = new Ray(center + xz + Vector3.up * 30f, Vector3.down);
                     RaycastHit hit;
-                    if (Physics.Raycast(ray, out hit, 80f, ~4, QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(ray, out hit, 80f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                     {
                         if (hit.normal.y > 0.35f)
                         {

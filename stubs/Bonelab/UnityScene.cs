@@ -1,7 +1,8 @@
-// Stand-in for Unity's scene, physics and frame clock (UnityEngine.CoreModule and
-// PhysicsModule): objects live in one scene list, transforms nest, rigidbodies keep
-// a velocity that forces change, and rays hit box colliders. No physics step runs:
-// the host moves bodies itself. Only what the mod and the hosts' start call.
+// Stand-in for Unity's scene, physics, frame clock and blend settings
+// (UnityEngine.CoreModule and PhysicsModule): objects live in one scene list,
+// transforms nest, rigidbodies keep a velocity that forces change, and rays hit
+// box colliders. No physics step runs: the host moves bodies itself. Only what
+// the mod and the hosts' start call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -253,6 +254,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        /// <summary>Every layer but Ignore Raycast (layer 2).</summary>
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
@@ -332,6 +336,20 @@ namespace UnityEngine
         {
             return maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
         }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum BlendMode
+    {
+        SrcAlpha = 5,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum RenderQueue
+    {
+        Transparent = 3000
     }
 }
 
