@@ -443,8 +443,7 @@ namespace ChaosRoulette
             foreach (var rb in rig.selfRbs)
             {
                 if (rb == null || rb.isKinematic) continue;
-                Vector3 v = rb.velocity;
-                rb.AddForce(new Vector3(0f, JumpStrength - v.y, 0f), ForceMode.VelocityChange);
+                rb.AddForce(new Vector3(0f, JumpStrength - rb.velocity.y, 0f), ForceMode.VelocityChange);
             }
         }
 

@@ -412,8 +412,7 @@ namespace ChaosRoulette
         {
             try
             {
-                MetadataVariable variable = Meta(key);
-                variable.Remove();
+                Meta(key).Remove();
 
                 if (NetworkInfo.IsHost)
                 {
